@@ -1,0 +1,79 @@
+using System;
+using System.Linq;
+using Finkit.ManicTime.Client.Views.ClientTimelineImporter;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarImporter
+{
+    private readonly GoogleCalendarService _googleCalendarService;
+    private readonly GlobalAppSettings _globalAppSettings;
+
+    public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, GlobalAppSettings globalAppSettings)
+    {
+        _googleCalendarService = googleCalendarService;
+        _globalAppSettings = globalAppSettings;
+    }
+
+    public Activity[] GetEvents(string timelineKey, Func<Group> createGroup, Func<Activity> createActivity, string[] calendarIds,
+        DateTime from, DateTime to)
+    {
+        return _googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds)
+            .Result.SelectMany(a =>
+            {
+                var group = createGroup();
+                group.DisplayName = a.Title;
+                group.DisplayKey = group.DisplayName;
+                var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+                group.Color = a.Color;
+                group.SourceId = a.Id;
+                
+                return a.CalendarEvents
+                    .Where(calendarEvent => calendarEvent.IsAllDay || 
+                                            DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime.DateTime) <=
+                                            from.AsStartDate((TimeSpan)dayStartShift) && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime.DateTime) >=
+                                            to.AsStartDate((TimeSpan)dayStartShift))
+                    .Select(calendarEvent =>
+                    {
+                        var activity = createActivity();
+                        activity.SourceId = $"{group.GroupId}|{calendarEvent.Id}";
+                        activity.DisplayName = $"{calendarEvent.Summary}{(string.IsNullOrEmpty(calendarEvent.Location) ? "" :$" [{calendarEvent.Location}]")}";
+                        var description = calendarEvent.Description;
+                        if (calendarEvent.IsAllDay)
+                        {
+                            activity.StartTime = from;
+                            activity.EndTime = to;
+                            activity.IsActive = false;
+                        }
+                        else
+                        {
+                            activity.StartTime = from > calendarEvent.StartTime.DateTime
+                                ? from
+                                : calendarEvent.StartTime.DateTime;
+
+                            activity.EndTime = to < calendarEvent.EndTime.DateTime
+                                ? to
+                                : calendarEvent.EndTime.DateTime;
+                        }
+
+                        activity.Group = group;
+                        activity.DetailsDescription =
+                            ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName,
+                                description);
+                        activity.TooltipDescription =
+                            ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName,
+                                description);
+
+                        return activity;
+                    });
+            })
+            .ToArray();
+    }
+}

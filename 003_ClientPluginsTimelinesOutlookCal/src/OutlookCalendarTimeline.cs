@@ -1,0 +1,49 @@
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Reporting.Lib.Json;
+using Finkit.ManicTime.Views;
+using System;
+using System.Collections.Generic;
+
+namespace ClientPlugins.Timelines.OutlookCalendar;
+public class OutlookCalendarTimeline : Finkit.ManicTime.Plugins.Timelines.Timeline
+{
+	public List<OutlookCalendar> OutlookCalendars
+	{
+		get
+		{
+			List<OutlookCalendar> result;
+			if ((result = this.GetPropertyValueOrDefault<List<OutlookCalendar>>("OutlookCalendars")) == null)
+			{
+				result = (this.OutlookCalendars = new List<OutlookCalendar>());
+			}
+			return result;
+		}
+		set
+		{
+			this.Properties["OutlookCalendars"] = value;
+		}
+	}
+
+	public bool UseCategories
+	{
+		get
+		{
+			bool? flag = this.GetPropertyValueOrDefault<bool?>("UseCategories");
+			if (flag == null)
+			{
+				this.UseCategories = true;
+				return true;
+			}
+			return flag.GetValueOrDefault();
+		}
+		set
+		{
+			this.Properties["UseCategories"] = value;
+		}
+	}
+
+	public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName) : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
+	{
+	}
+}
