@@ -5,12 +5,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	using Finkit.ManicTime.Common.Servers.Repositories;
 	using Finkit.ManicTime.Plugins;
 	using Finkit.ManicTime.Shared.AppSettings;
-	using Shared.Servers.Repositories.MsCalendar;
 	using Finkit.ManicTime.Plugins.Activities;
 	using Finkit.ManicTime.Plugins.Timelines;
-	using Shared.Synchronization.Calendarr;
 	using Finkit.ManicTime.Shared.ManicTimeGrammar;
-	using Finkit.ManicTime.Shared.Time;
 
 	public partial class ExchangeCalendarActivityFetcher: IActivityFetcher
 	{

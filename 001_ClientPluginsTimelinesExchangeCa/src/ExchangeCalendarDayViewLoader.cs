@@ -15,8 +15,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	using Finkit.ManicTime.Shared.AppSettings;
 	using Finkit.ManicTime.Shared.Helpers;
 
-	using Shared.Servers.Repositories.MsCalendar;
-	using Shared.Synchronization.Calendarr;
 
 	public partial class ExchangeCalendarDayViewLoader: IDayViewLoader
 	{

@@ -22,7 +22,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             if (timeline.Properties.TryGetValue("IsLegacy", out var isLegacy) && timeline.Properties.TryGetValue("Password", out var secretPassword))
             {
-                var calendarItems = ExchangeCalendarService.GetCalendarItems((string)secretPassword, decryptPassword((string)isLegacy), from.AddDays(-1), to.AddDays(1));
+                var calendarItems = ExchangeCalendarService.GetCalendarItems(timeline.GetPropertyValueOrDefault<string>("UserName"), decryptPassword((string)secretPassword), from.AddDays(-1), to.AddDays(1));
                 return ConvertLegacyCalendarItemsToActivities(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
             }
             if (timeline.AccessToken is not null)

@@ -6,6 +6,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 public class ExchangeCalendarTimeline : Timeline
 {
+    public const string ExchangeCalendarTimelinePluginName = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
+
     public int Color
     {
         get => this.GetPropertyValueOrDefault<int>(nameof(this.Color));

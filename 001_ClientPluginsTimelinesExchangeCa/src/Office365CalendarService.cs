@@ -45,7 +45,7 @@ public class Office365CalendarService {
                 await auth.AuthenticateAsync(cancellationToken).ConfigureAwait(false);
             }
             else {
-                await auth.RefreshTokenSilentlyAsync(hidePriorityRefreshMessage: false, cancellationToken).ConfigureAwait(false);
+                await auth.RefreshTokenSilentlyAsync(shouldAuthenticate: false, cancellationToken).ConfigureAwait(false);
             }
 
             if (timeline != null)

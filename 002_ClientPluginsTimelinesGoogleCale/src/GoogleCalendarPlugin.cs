@@ -15,11 +15,11 @@ public class GoogleCalendarPlugin
 
     public void Install(IPluginInstaller pluginInstaller)
     {
-        pluginInstaller.InstallTimelineType<GoogleCalendarTimeline>();
+        var timelineType = pluginInstaller.InstallTimelineType<GoogleCalendarTimeline>();
         var itemTypes = pluginInstaller.InstallTimelineSource(SourceTypeName, a =>
         {
             var googleCalendarTimeline = new GoogleCalendarTimeline(
-                TimelineTypeName, SourceTypeName, "GoogleCalendar", 
+                timelineType, SourceTypeName, "GoogleCalendar", 
                 b => b.TimelineType.GetDefaultDisplayName());
 
             googleCalendarTimeline.DisplayKey = "GoogleCalendar";

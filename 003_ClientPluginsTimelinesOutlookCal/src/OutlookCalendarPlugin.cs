@@ -1,4 +1,3 @@
-using Finkit.ManicTime.Conditions;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -13,4 +12,22 @@ public class OutlookCalendarPlugin
 	public const string TimelineTypeName = "ManicTime/OutlookCalendar";
 
 	private const string displayName = "ManicTime.Plugin.OutlookCalendar.Name";
+
+	public void Install(IPluginInstaller pluginInstaller)
+	{
+		var timelineType = pluginInstaller.InstallTimelineType<OutlookCalendarTimeline>();
+		var itemTypes = pluginInstaller.InstallTimelineSource(SourceTypeName, a =>
+			new OutlookCalendarTimeline(timelineType, SourceTypeName, "OutlookCalendar", b => b.TimelineType.GetDefaultDisplayName())
+			{
+				DisplayKey = "OutlookCalendar",
+				SourceId = a.SourceId
+			});
+
+		itemTypes.InstallEntityType(() => new SingleGroupActivity());
+
+		var translator = pluginInstaller.GetTranslator();
+		pluginInstaller.InstallWebPluginDescription(translator.GetTranslation(displayName),
+			translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Description"),
+			translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Company"));
+	}
 }

@@ -1,7 +1,5 @@
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Reporting.Lib.Json;
-using Finkit.ManicTime.Views;
 using System;
 using System.Collections.Generic;
 

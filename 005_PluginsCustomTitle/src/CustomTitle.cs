@@ -5,7 +5,6 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
-using ManicTime.Client.Tracker;
 using Finkit.ManicTime.Shared.AppSettings;
 using System.Text.Json;
 using Finkit.ManicTime.Shared.Logging;

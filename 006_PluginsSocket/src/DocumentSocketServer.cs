@@ -37,6 +37,7 @@ public partial class DocumentSocketServer
 		DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, timeSpan);
 
 		CleanCache();
+		StartServer();
 	}
 
 	public static DocumentInfo? GetDocument(string processName, int? processId)
