@@ -116,6 +116,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         calendarItem.Start.ToLocalTime()) //We need to make sure we get only corresponding days data, rest is auto-linked
                         continue;
                 }
+                else if (calendarItem.Start.ToLocalTime() >= to || calendarItem.End.ToLocalTime() <= from)
+                {
+                    continue;
+                }
 
                 var activity = getNewActivity();
                 activity.SourceId = calendarItem.ItemId.Id;

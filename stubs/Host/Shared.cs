@@ -68,9 +68,9 @@ namespace Finkit.ManicTime.Shared.Logging
 {
     public static class ApplicationLog
     {
-        public static void WriteError(Exception exception) => Console.Error.WriteLine($"error: {exception}");
-        public static void WriteError(string message, params object[] args) => Console.Error.WriteLine($"error: {message} {string.Join(" ", args)}");
-        public static void WriteInfo(string message, params object[] args) => Console.Error.WriteLine($"info: {message} {string.Join(" ", args)}");
+        public static void WriteError(Exception exception) => Console.Error.WriteLine($"log error: {exception}");
+        public static void WriteError(string message, params object[] args) => Console.Error.WriteLine($"log error: {message} {string.Join(" ", args)}");
+        public static void WriteInfo(string message, params object[] args) => Console.Error.WriteLine($"log info: {message} {string.Join(" ", args)}");
     }
 }
 
