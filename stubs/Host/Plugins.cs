@@ -80,32 +80,18 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public PluginSpec Spec { get; }
         public string Name { get; }
-        public bool AllowMultipleInstances { get; private set; }
 
-        public TimelineType WithAllowMultipleInstances(bool allow)
-        {
-            AllowMultipleInstances = allow;
-            return this;
-        }
+        public TimelineType WithAllowMultipleInstances(bool allow) => this;
 
         public string GetDefaultDisplayName() => _getDisplayName();
     }
 
     public class Timeline
     {
-        private readonly Func<Timeline, string> _getDefaultDisplayName;
-
-        public Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
-        {
+        public Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName) =>
             TimelineType = timelineType;
-            TypeName = typeName;
-            GenericTypeName = genericTypeName;
-            _getDefaultDisplayName = getDefaultDisplayName;
-        }
 
         public TimelineType TimelineType { get; }
-        public string TypeName { get; }
-        public string GenericTypeName { get; }
         public string PluginName => TimelineType.Name;
         public Dictionary<string, object> Properties { get; } = new();
         public string TimelineKey { get; set; } = Guid.NewGuid().ToString();
@@ -119,8 +105,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public T GetPropertyValueOrDefault<T>(string name) =>
             Properties.TryGetValue(name, out var value) && value is T typed ? typed : default;
-
-        public string GetDefaultDisplayName() => _getDefaultDisplayName(this);
     }
 
     public interface ITimelineTypeRegistry
@@ -200,16 +184,9 @@ namespace Finkit.ManicTime.Client.Views.DayView
 {
     public class DayViewLoadResult
     {
-        public DayViewLoadResult(Activity[] activities, Folder[] folders, object timestamp)
-        {
-            Activities = activities;
-            Folders = folders;
-            Timestamp = timestamp;
-        }
+        public DayViewLoadResult(Activity[] activities, Folder[] folders, object timestamp) => Activities = activities;
 
         public Activity[] Activities { get; }
-        public Folder[] Folders { get; }
-        public object Timestamp { get; }
     }
 
     public interface IDayViewLoader
@@ -221,24 +198,16 @@ namespace Finkit.ManicTime.Client.Views.DayView
 
 namespace Finkit.ManicTime.Activities
 {
+    /// <summary>What the host's lists and help show of a source type: nothing of it is shown here.</summary>
     public class SourceType
     {
-        public SourceType(string name, Func<string> getHelpText)
-        {
-            Name = name;
-            GetHelpText = getHelpText;
-        }
+        public SourceType(string name, Func<string> getHelpText) { }
 
-        public string Name { get; }
-        public Func<string> GetHelpText { get; }
-        public Func<string> GetDescription { get; private set; }
         public bool IsOnlineSource { get; set; }
-        public string HelpTopic { get; private set; }
-        public string Icon32Path { get; private set; }
 
-        public SourceType WithHelpTopic(string helpTopic) { HelpTopic = helpTopic; return this; }
-        public SourceType WithIcon32Path(string path) { Icon32Path = path; return this; }
-        public SourceType WithGetDescription(Func<string> getDescription) { GetDescription = getDescription; return this; }
+        public SourceType WithHelpTopic(string helpTopic) => this;
+        public SourceType WithIcon32Path(string path) => this;
+        public SourceType WithGetDescription(Func<string> getDescription) => this;
     }
 }
 
@@ -261,13 +230,12 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
         public Dictionary<string, TimelineType> TimelineTypes { get; } = new();
         public Dictionary<string, Func<TimelineSourceArgs, Timeline>> TimelineFactories { get; } = new();
         public Dictionary<string, Func<Activity>> EntityFactories { get; } = new();
-        public Dictionary<string, SourceType> SourceTypes { get; } = new();
         public Dictionary<string, IDayViewLoader> DayViewLoaders { get; } = new();
         public Dictionary<string, IActivityFetcher> ActivityFetchers { get; } = new();
-        public Dictionary<string, Delegate> AddTimelineViewModelFactories { get; } = new();
 
-        public void RegisterSourceType(SourceType sourceType) => SourceTypes[sourceType.Name] = sourceType;
-        public void RegisterAddTimelineViewModelFactory<T>(string sourceTypeName, Func<T> create) => AddTimelineViewModelFactories[sourceTypeName] = create;
+        // Source types and wizards are for the host's views and the WPF wizard, which do not run here.
+        public void RegisterSourceType(SourceType sourceType) { }
+        public void RegisterAddTimelineViewModelFactory<T>(string sourceTypeName, Func<T> create) { }
         public void RegisterDayViewLoader(string sourceTypeName, IDayViewLoader loader) => DayViewLoaders[sourceTypeName] = loader;
         public void RegisterActivityFetcher(string sourceTypeName, IActivityFetcher fetcher) => ActivityFetchers[sourceTypeName] = fetcher;
         public void RegisterTimeline(TimelineType timelineType) => TimelineTypes[timelineType.Name] = timelineType;
@@ -300,16 +268,14 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
 
         public ITimelineSourceInstaller InstallTimelineSource(string sourceTypeName, Func<TimelineSourceArgs, Timeline> createTimeline)
         {
-            _registry.RegisterSourceType(new SourceType(sourceTypeName, () => sourceTypeName));
             _registry.TimelineFactories[sourceTypeName] = createTimeline;
             return new SourceInstaller(_registry, sourceTypeName);
         }
 
         public ITranslator GetTranslator() => Translation.Current;
 
-        public void InstallWebPluginDescription(string name, string description, string company) => Description = (name, description, company);
-
-        public (string Name, string Description, string Company) Description { get; private set; }
+        /// <summary>The description is for the host's web pages, which are not here.</summary>
+        public void InstallWebPluginDescription(string name, string description, string company) { }
 
         private class SourceInstaller(PluginRegistry registry, string sourceTypeName) : ITimelineSourceInstaller
         {

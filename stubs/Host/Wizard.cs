@@ -16,13 +16,9 @@ namespace Finkit.ManicTime.Common.Core
 {
     public class DelegateCommand
     {
-        private readonly Action _execute;
-
-        public DelegateCommand(Action execute) => _execute = execute;
+        public DelegateCommand(Action execute) { }
 
         public bool CanExecute { get; set; } = true;
-
-        public void Execute() => _execute();
     }
 }
 
