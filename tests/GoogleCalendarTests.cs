@@ -21,6 +21,7 @@ public class GoogleCalendarTests
     [
         "12-14 09:00-12-14 09:15 Work: Standup [Room 2]",
         "12-14 13:00-12-14 14:00 Work: Planning",
+        "12-14 22:00-12-14 23:59 Work: Late deploy",
         "12-14 18:00-12-14 19:00 Home: Gym",
         "12-14 00:00-12-14 23:59 Home: Birthday (inactive)"
     ];
@@ -42,14 +43,14 @@ public class GoogleCalendarTests
 
         Assert.Equal(Day14, ExchangeCalendarTests.Describe(activities));
         Assert.Equal(unchecked((int)0xFFAC725E), activities[0].Group.Color);
-        Assert.Equal(unchecked((int)0xFFD06B64), activities[2].Group.Color);
-        Assert.NotEqual(activities[0].Group.GroupId, activities[2].Group.GroupId);
+        Assert.Equal(unchecked((int)0xFFD06B64), activities[3].Group.Color);
+        Assert.NotEqual(activities[0].Group.GroupId, activities[3].Group.GroupId);
     }
 
     [Fact]
     public void FetchGivesEveryDayNewestFirst()
     {
-        Assert.Equal(["12-15 10:00-12-15 11:00 Work: Retro", Day14[3], Day14[2], Day14[1], Day14[0]],
+        Assert.Equal(["12-15 10:00-12-15 11:00 Work: Retro", "12-15 00:00-12-15 01:00 Work: Late deploy", Day14[2], Day14[4], Day14[3], Day14[1], Day14[0]],
             ExchangeCalendarTests.Describe(Run("sample-token", false, TestHost.Day(2026, 12, 14), TestHost.Day(2026, 12, 15))));
     }
 
