@@ -73,12 +73,10 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public TimelineType(PluginSpec spec, string name, Func<string> getDisplayName)
         {
-            Spec = spec;
             Name = name;
             _getDisplayName = getDisplayName;
         }
 
-        public PluginSpec Spec { get; }
         public string Name { get; }
 
         public TimelineType WithAllowMultipleInstances(bool allow) => this;

@@ -182,30 +182,23 @@ namespace Finkit.ManicTime.Shared.Reporting.ActivityReport
 
 namespace Finkit.ManicTime.Shared
 {
-    /// <summary>A cache of at most capacity entries (no limit when null), each read as default once older than expiry.</summary>
+    /// <summary>
+    /// A cache whose entries read as default once older than expiry. Every caller passes no capacity
+    /// (no limit), so nothing is evicted for room.
+    /// </summary>
     public class LruCache<TKey, TValue>
     {
-        private readonly Dictionary<TKey, (TValue Value, DateTime Written, long Used)> _entries = new();
-        private readonly int? _capacity;
+        private readonly Dictionary<TKey, (TValue Value, DateTime Written)> _entries = new();
         private readonly TimeSpan? _expiry;
-        private long _uses;
 
-        public LruCache(int? capacity, TimeSpan? expiry)
-        {
-            _capacity = capacity;
-            _expiry = expiry;
-        }
+        public LruCache(int? capacity, TimeSpan? expiry) => _expiry = expiry;
 
         public TValue this[TKey key]
         {
             set
             {
                 lock (_entries)
-                {
-                    _entries[key] = (value, DateTime.UtcNow, ++_uses);
-                    if (_entries.Count > _capacity)
-                        _entries.Remove(System.Linq.Enumerable.MinBy(_entries, e => e.Value.Used).Key);
-                }
+                    _entries[key] = (value, DateTime.UtcNow);
             }
         }
 
@@ -215,10 +208,7 @@ namespace Finkit.ManicTime.Shared
                 return default;
             lock (_entries)
             {
-                if (!_entries.TryGetValue(key, out var entry) || IsExpired(entry.Written))
-                    return default;
-                _entries[key] = (entry.Value, entry.Written, ++_uses);
-                return entry.Value;
+                return _entries.TryGetValue(key, out var entry) && !IsExpired(entry.Written) ? entry.Value : default;
             }
         }
 

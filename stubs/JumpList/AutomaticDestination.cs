@@ -13,10 +13,9 @@ namespace JumpList.Automatic
 
     public class AutomaticDestination
     {
-        public string SourceFile { get; private set; }
         public string AppIdDescription { get; set; }
         public List<DestListEntry> DestListEntries { get; } = new();
 
-        public static AutomaticDestination LoadFile(string path) => new() { SourceFile = path };
+        public static AutomaticDestination LoadFile(string path) => new();
     }
 }
