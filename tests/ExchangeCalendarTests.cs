@@ -56,8 +56,11 @@ public class ExchangeCalendarTests
         var day = TestHost.Day(2026, 12, 14);
         Assert.Equal("Timeline is configured incorrectly.",
             Assert.Throws<Exception>(() => Run("""{ "SourceTypeName": "ManicTime/ExchangeCalendar" }""", false, day, day)).Message);
-        var refused = Assert.Throws<AggregateException>(() => Run(Modern.Replace("sample-token", "wrong"), false, day, day));
-        Assert.Contains("401", refused.InnerException!.Message);
+        foreach (var dayView in new[] { false, true })
+        {
+            var refused = Assert.Throws<AggregateException>(() => Run(Modern.Replace("sample-token", "wrong"), dayView, day, day));
+            Assert.Contains("401", refused.InnerException!.Message);
+        }
     }
 
     [Fact]

@@ -72,8 +72,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 									result.Add(timeline, new DayViewLoadResult(activities, new Folder[0], null));
 								}
-								catch (Exception)
+								catch (Exception ex)
 								{
+									exception = ex;
+									Logger.Error(exception);
 								}
 							}
 						}

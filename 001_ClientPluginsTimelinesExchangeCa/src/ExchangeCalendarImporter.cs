@@ -71,8 +71,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 var activity = getNewActivity();
                 activity.SourceId = calendarItem.Id;
-                activity.DisplayName = $"{calendarItem.Subject}{(!string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? $" (location: {calendarItem.Location.DisplayName};" : "")}" +
-                    $"{(calendarItem.Categories is not null && calendarItem.Categories.Count > 0 ? " categories: " + string.Join(", ", calendarItem.Categories) + ")" : "")}";
+                activity.DisplayName = $"{calendarItem.Subject}{(!string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? $" (location: {calendarItem.Location.DisplayName}{(calendarItem.Categories?.Count > 0 ? ";" : ")")}" : "")}" +
+                    $"{(calendarItem.Categories is not null && calendarItem.Categories.Count > 0 ? (string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? " (" : " ") + "categories: " + string.Join(", ", calendarItem.Categories) + ")" : "")}";
 
                 var activityDisplayName = calendarItem.Subject;
                 activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(activityDisplayName);
@@ -123,8 +123,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 var activity = getNewActivity();
                 activity.SourceId = calendarItem.ItemId.Id;
-                activity.DisplayName = $"{calendarItem.Subject}{(!string.IsNullOrEmpty(calendarItem.Location) ? $" (location: {calendarItem.Location};" : "")}" +
-                    $"{(calendarItem.Categories is not null && calendarItem.Categories.Length > 0 ? " categories: " + string.Join(", ", calendarItem.Categories) + ")" : "")}";
+                activity.DisplayName = $"{calendarItem.Subject}{(!string.IsNullOrEmpty(calendarItem.Location) ? $" (location: {calendarItem.Location}{(calendarItem.Categories?.Length > 0 ? ";" : ")")}" : "")}" +
+                    $"{(calendarItem.Categories is not null && calendarItem.Categories.Length > 0 ? (string.IsNullOrEmpty(calendarItem.Location) ? " (" : " ") + "categories: " + string.Join(", ", calendarItem.Categories) + ")" : "")}";
 
                 var activityDisplayName = calendarItem.Subject;
                 activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(activityDisplayName);

@@ -45,7 +45,7 @@ public class Office365Authentication
             .AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
             .ExecuteAsync(cancellationToken);
 
-        _globalCredentials.SetGlobalCredentials(authenticationResult, _previousTokenCache, AuthenticationConstants.ClientId);
+        _globalCredentials.SetGlobalCredentials(authenticationResult, _previousTokenCache, MsalV3);
     }
 
      public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
@@ -65,13 +65,13 @@ public class Office365Authentication
                 .Build();
 
             publicClientApplication.UserTokenCache.SetBeforeAccess(BeforeAccessNotification);
+            publicClientApplication.UserTokenCache.SetAfterAccess(AfterAccessNotification);
             var accounts = await publicClientApplication.GetAccountsAsync().ConfigureAwait(false);
             var authenticationResult = await publicClientApplication
                 .AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
                 .ExecuteAsync();
 
-            publicClientApplication.UserTokenCache.SetAfterAccess(AfterAccessNotification);
-            _globalCredentials.SetGlobalCredentials(authenticationResult, _previousTokenCache, AuthenticationConstants.ClientId);
+            _globalCredentials.SetGlobalCredentials(authenticationResult, _previousTokenCache, MsalV3);
         }
         catch (MsalUiRequiredException)
         {
@@ -80,6 +80,7 @@ public class Office365Authentication
         catch (Exception e)
         {
             ApplicationLog.WriteError(e);
+            throw;
         }
     }
 
