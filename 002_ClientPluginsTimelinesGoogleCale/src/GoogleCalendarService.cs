@@ -69,7 +69,7 @@ public class GoogleCalendarService
         if (CalendarColors == null)
             await GetCalendarColors(timelineKey);
 
-        var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+        using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
         return await GoogleApiService.GetCalendarEventsAsync(service, from, to, calendarIds, CalendarColors)
             .ConfigureAwait(false);
@@ -77,14 +77,14 @@ public class GoogleCalendarService
 
     public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
     {
-        var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+        using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
         return (await GoogleApiService.GetCalendarListAsync(service)).Items.Select(GetGoogleCalendarListItem).ToArray();
     }
 
     private async Task GetCalendarColors(string timelineKey)
     {
-        var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+        using var service = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
         CalendarColors = await GoogleApiService.GetColorsAsync(service);
     }
 

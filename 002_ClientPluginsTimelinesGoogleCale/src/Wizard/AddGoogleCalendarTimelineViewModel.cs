@@ -125,7 +125,14 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
                 ? Translation.Current["GoogleCalendar_WizardPageNameAddGoogleTimeline"]
                 : State.EditedTimeline.DisplayName;
-            await RefreshCalendarList();
+            try
+            {
+                await RefreshCalendarList();
+            }
+            catch (Exception ex)
+            {
+                Error = ex;
+            }
         }
         AuthorizeCommand.CanExecute = isNewTimeline;
     }
@@ -136,6 +143,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         {
             try
             {
+                ft = null;
                 IsRefreshing = true;
                 ShowCancelButton = true;
                 fz = new CancellationTokenSource();
@@ -221,7 +229,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["GoogleCalendar_WizardPageNameAddGoogleTimeline"] : Title;
             timeline.UpdateInterval = TimeSpan.FromMinutes(5);
 
-            var selectedCalendarIds = CalendarList.Where(item => item.IsChecked).ToArray();
+            var selectedCalendarIds = (CalendarList ?? []).Where(item => item.IsChecked).ToArray();
             if (!selectedCalendarIds.Any())
             {
                 Error = new ArgumentException(Texts.MustSelectAtLeastOneCalendar);
