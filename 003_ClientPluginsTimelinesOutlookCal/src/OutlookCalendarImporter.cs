@@ -71,15 +71,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
 
-                var filterString = "[Start] <= \"" + to.ToString("dd/MM/yyyy") + "\" AND [End] >= \"" + from.ToString("dd/MM/yyyy") + "\"";
+                var filterString = "[Start] <= \"" + to.ToString("d") + "\" AND [End] >= \"" + from.ToString("d") + "\"";
 
                 foreach (var outlookCalendar in outlookCalendars)
                 {
                     var outlookCalendarObject =
                         outlookCalendar.OutlookCalendarId == null
                             ? InvokeMember(ns, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, 9)
-                            : InvokeMember(InvokeMember(outlookCom, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, "MAPI"),
-                                "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
+                            : InvokeMember(ns, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
 
                     var items = InvokeMember(outlookCalendarObject, "Items", System.Reflection.BindingFlags.GetProperty);
                     var group = getNewGroup();
@@ -88,6 +87,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     group.Color = outlookCalendar.Color;
                     group.DisplayKey = group.DisplayName;
                     InvokeMember(items, "Sort", System.Reflection.BindingFlags.InvokeMethod, "[Start]", false);
+                    InvokeMember(items, "IncludeRecurrences", System.Reflection.BindingFlags.SetProperty, true);
                     colorGroups.SetDefaultGroup(group);
 
                     var item = InvokeMember(items, "Find", System.Reflection.BindingFlags.InvokeMethod, filterString);

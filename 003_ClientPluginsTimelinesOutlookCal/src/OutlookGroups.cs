@@ -63,7 +63,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 case 10: //xlColorAqua
                     return ColorHelper.RgbValuesToColor(0, 128, 192);
                 case 11: //xlColorBlue
-                    return ColorHelper.RgbValuesToColor(0, 255, 255);
+                    return ColorHelper.RgbValuesToColor(0, 0, 255);
                 case 12: //xlColorNavy
                     return ColorHelper.RgbValuesToColor(0, 0, 128);
                 case 13: //olLabelNone
