@@ -15,43 +15,43 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
 public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWizardState>
 {
-    private readonly ITimelineFactory fo;
-    private readonly GoogleCalendarService fp;
-    private readonly string fy = Guid.NewGuid().ToString();
-    private DelegateCommand fq;
-    private string fr;
-    private bool fs;
-    private Exception ft;
-    private GoogleCalendarListItem[] fu;
-    private bool fv;
-    private string fw;
-    private Google.Apis.Auth.OAuth2.UserCredential? fx;
-    private CancellationTokenSource? fz;
+    private readonly ITimelineFactory _timelineFactory;
+    private readonly GoogleCalendarService _googleCalendarService;
+    private readonly string _newTimelineKey = Guid.NewGuid().ToString();
+    private DelegateCommand _authorizeCommand;
+    private string _title;
+    private bool _connectionStatusVisible;
+    private Exception _error;
+    private GoogleCalendarListItem[] _calendarList;
+    private bool _calendarListVisible;
+    private string _connectionErrorHelpTopic;
+    private Google.Apis.Auth.OAuth2.UserCredential? _credential;
+    private CancellationTokenSource? _cancellationTokenSource;
 
     public DelegateCommand AuthorizeCommand
     {
-        get => fq;
-        private set => fq = value;
+        get => _authorizeCommand;
+        private set => _authorizeCommand = value;
     }
 
     public string Title
     {
-        get => fr;
+        get => _title;
         set
         {
-            if (fr == value) return;
-            fr = value;
+            if (_title == value) return;
+            _title = value;
             OnPropertyChanged();
         }
     }
 
     public bool ConnectionStatusVisible
     {
-        get => fs;
+        get => _connectionStatusVisible;
         set
         {
-            if (fs == value) return;
-            fs = value;
+            if (_connectionStatusVisible == value) return;
+            _connectionStatusVisible = value;
             OnPropertyChanged();
             OnPropertyChanged(nameof(ConnectionSuccessful));
         }
@@ -59,56 +59,56 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 
     public Exception Error
     {
-        get => ft;
+        get => _error;
         set
         {
-            if (ft == value) return;
-            ft = value;
-            ViewHelper.ShowError(WindowHost, ft!);
+            if (_error == value) return;
+            _error = value;
+            ViewHelper.ShowError(WindowHost, _error!);
             OnPropertyChanged(nameof(ConnectionSuccessful));
         }
     }
 
     public GoogleCalendarListItem[] CalendarList
     {
-        get => fu;
+        get => _calendarList;
         set
         {
-            if (fu == value) return;
-            fu = value;
+            if (_calendarList == value) return;
+            _calendarList = value;
             OnPropertyChanged();
         }
     }
 
     public bool CalendarListVisible
     {
-        get => fv;
+        get => _calendarListVisible;
         set
         {
-            if (fv == value) return;
-            fv = value;
+            if (_calendarListVisible == value) return;
+            _calendarListVisible = value;
             OnPropertyChanged();
         }
     }
 
     public string ConnectionErrorHelpTopic
     {
-        get => fw;
+        get => _connectionErrorHelpTopic;
         set
         {
-            if (fw == value) return;
-            fw = value;
+            if (_connectionErrorHelpTopic == value) return;
+            _connectionErrorHelpTopic = value;
             OnPropertyChanged();
         }
     }
 
     public bool ConnectionSuccessful =>
-        (State.EditedTimeline != null || fx != null) && Error == null;
+        (State.EditedTimeline != null || _credential != null) && Error == null;
 
     public AddGoogleCalendarTimelineViewModel(ITimelineFactory timelineFactory, GoogleCalendarService googleCalendarService)
     {
-        fo = timelineFactory;
-        fp = googleCalendarService;
+        _timelineFactory = timelineFactory;
+        _googleCalendarService = googleCalendarService;
         Name = Translation.Current["GoogleCalendar_WizardPageNameAddGoogleTimeline"];
         Title = Translation.Current["GoogleCalendar_WizardPageNameAddGoogleTimeline"];
         HelpTopic = WebTopics.HelpAddGoogleTimeline;
@@ -143,12 +143,12 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         {
             try
             {
-                ft = null;
+                _error = null;
                 IsRefreshing = true;
                 ShowCancelButton = true;
-                fz = new CancellationTokenSource();
+                _cancellationTokenSource = new CancellationTokenSource();
 
-                await ConnectAsync(fz.Token);
+                await ConnectAsync(_cancellationTokenSource.Token);
             }
             catch (OperationCanceledException)
             {
@@ -156,7 +156,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             }
             catch (Exception ex)
             {
-                fx = null;
+                _credential = null;
                 Error = ex;
             }
         }
@@ -164,7 +164,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         {
             ShowCancelButton = false;
             IsRefreshing = false;
-            fz = null;
+            _cancellationTokenSource = null;
         }
 
         try
@@ -185,11 +185,11 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         var timeline = (GoogleCalendarTimeline)State.EditedTimeline!;
         if (timeline == null)
         {
-            CalendarList = await fp.GetCalendarList(fy);
+            CalendarList = await _googleCalendarService.GetCalendarList(_newTimelineKey);
         }
         else
         {
-            CalendarList = await fp.GetCalendarList(timeline.TimelineKey);
+            CalendarList = await _googleCalendarService.GetCalendarList(timeline.TimelineKey);
             if (timeline.CalendarsToShow != null)
                 CalendarList.Each(item =>
                 {
@@ -213,12 +213,12 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             GoogleCalendarTimeline timeline;
             if (State.EditedTimeline == null)
             {
-                if (fx == null)
+                if (_credential == null)
                     return false;
 
-                timeline = (GoogleCalendarTimeline)fo.Create(typeof(GoogleCalendarActivityFetcher).AssemblyQualifiedName!, typeof(GoogleCalendarActivityVisualizer).AssemblyQualifiedName!);
+                timeline = (GoogleCalendarTimeline)_timelineFactory.Create(typeof(GoogleCalendarActivityFetcher).AssemblyQualifiedName!, typeof(GoogleCalendarActivityVisualizer).AssemblyQualifiedName!);
                 timeline.SourceAddress = "";
-                timeline.TimelineKey = fy;
+                timeline.TimelineKey = _newTimelineKey;
                 timeline.SourceTypeName = typeof(GoogleCalendarActivityFetcher).AssemblyQualifiedName;
             }
             else
@@ -261,15 +261,15 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
 
     protected override void OnCancel()
     {
-        if (fz == null) return;
-        fz.Cancel();
-        fz.Dispose();
+        if (_cancellationTokenSource == null) return;
+        _cancellationTokenSource.Cancel();
+        _cancellationTokenSource.Dispose();
         OnCloseRequested(MessageButtons.Cancel);
     }
 
     private async Task<bool> ConnectAsync(CancellationToken cancellationToken)
     {
-        fx = await fp.GetCredentialsAsync(fy, cancellationToken);
-        return fx != null;
+        _credential = await _googleCalendarService.GetCredentialsAsync(_newTimelineKey, cancellationToken);
+        return _credential != null;
     }
 }
