@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
-            var googleTimeline = ((GoogleCalendarTimeline)timeline);
+            var googleTimeline = (GoogleCalendarTimeline)timeline;
 
             for (var day = endDate; day >= startDate; day--)
             {

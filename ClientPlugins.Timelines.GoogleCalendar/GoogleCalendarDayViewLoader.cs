@@ -30,22 +30,22 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
         {
             try
             {
-                foreach (var timelineWithTimestamp in timelinesWithTimestamps.Keys)
+                foreach (var timeline in timelinesWithTimestamps.Keys)
                 {
                     try
                     {
-                        var events = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timelineWithTimestamp).TimelineKey, 
-                                () => _timelineEntityFactory.Create<Group>(timelineWithTimestamp), 
-                                () => _timelineEntityFactory.Create<Activity>(timelineWithTimestamp), 
-                                ((GoogleCalendarTimeline)timelineWithTimestamp).CalendarsToShow, 
+                        var events = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, 
+                                () => _timelineEntityFactory.Create<Group>(timeline), 
+                                () => _timelineEntityFactory.Create<Activity>(timeline), 
+                                ((GoogleCalendarTimeline)timeline).CalendarsToShow, 
                                 fromLocalTime, toLocalTime);
 
-                        onLoadComplete(new[] { timelineWithTimestamp }.ToDictionary(
+                        onLoadComplete(new[] { timeline }.ToDictionary(
                             a => a, a => new DayViewLoadResult(events, Array.Empty<Folder>(), null)), null);
                     }
                     catch (Exception ex)
                     {
-                        onLoadComplete(new[] { timelineWithTimestamp }.ToDictionary(a => a, a => (DayViewLoadResult?)null), ex);
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult?)null), ex);
                     }
                 }
 

@@ -24,20 +24,20 @@ public class GoogleCalendarImporter
         DateTime from, DateTime to)
     {
         return _googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds)
-            .Result.SelectMany(a =>
+            .Result.SelectMany(calendar =>
             {
                 var group = createGroup();
-                group.DisplayName = a.Title;
+                group.DisplayName = calendar.Title;
                 group.DisplayKey = group.DisplayName;
                 var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
-                group.Color = a.Color;
-                group.SourceId = a.Id;
+                group.Color = calendar.Color;
+                group.SourceId = calendar.Id;
                 
-                return a.CalendarEvents
+                return calendar.CalendarEvents
                     .Where(calendarEvent => calendarEvent.IsAllDay || 
                                             DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime.DateTime) <=
-                                            from.AsStartDate((TimeSpan)dayStartShift) && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime.DateTime) >=
-                                            to.AsStartDate((TimeSpan)dayStartShift))
+                                            from.AsStartDate(dayStartShift) && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime.DateTime) >=
+                                            to.AsStartDate(dayStartShift))
                     .Select(calendarEvent =>
                     {
                         var activity = createActivity();
