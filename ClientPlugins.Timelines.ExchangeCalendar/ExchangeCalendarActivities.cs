@@ -12,20 +12,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	public partial class ExchangeCalendarActivityFetcher
 	{
 		private IEnumerable<Activity> EnumerateActivities(Timeline timeline, int startDay, int endDay) =>
-			ExchangeCalendarActivities.Enumerate(timelineEntityFactory, credentials, office365CalendarService, iPE, globalAppSettings, timeline, startDay, endDay);
+			ExchangeCalendarActivities.Enumerate(timelineEntityFactory, credentials, office365CalendarService, ipe, globalAppSettings, timeline, startDay, endDay);
 	}
 
 	public partial class ExchangeCalendarDayViewLoader
 	{
 		private IEnumerable<Activity> EnumerateActivities(Timeline timeline, int startDay, int endDay) =>
-			ExchangeCalendarActivities.Enumerate(timelineEntityFactory, credentials, office365CalendarService, iPE, globalAppSettings, timeline, startDay, endDay);
+			ExchangeCalendarActivities.Enumerate(timelineEntityFactory, credentials, office365CalendarService, ipe, globalAppSettings, timeline, startDay, endDay);
 	}
 
 	/// <summary>The day view loader's and the activity fetcher's common part: each day's events of an Exchange timeline.</summary>
 	internal static class ExchangeCalendarActivities
 	{
 		public static IEnumerable<Activity> Enumerate(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials,
-			Office365CalendarService office365CalendarService, IPE iPE, GlobalAppSettings globalAppSettings,
+			Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings,
 			Timeline timeline, int startDay, int endDay)
 		{
 			var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 					() => timelineEntityFactory.Create<Group>(timeline),
 					() => timelineEntityFactory.Create<Activity>(timeline),
 					day.AsStartDateTime(dayStartShift), day.AsEndDateTime(dayStartShift),
-					office365CalendarService, iPE.Decrypt, dayStartShift);
+					office365CalendarService, ipe.Decrypt, dayStartShift);
 
 				foreach (var activity in activities)
 					yield return activity;

@@ -16,21 +16,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		private readonly Office365Credentials credentials;
 		private readonly Office365CalendarService office365CalendarService;
 
-		private readonly IPE iPE;
+		private readonly IPE ipe;
 		private readonly GlobalAppSettings globalAppSettings;
 
 		public ExchangeCalendarActivityFetcher(
 			ITimelineEntityFactory timelineEntityFactory,
 			Office365Credentials credentials,
-			Office365CalendarService office365CalenderService,
-			IPE iIpe,
+			Office365CalendarService office365CalendarService,
+			IPE ipe,
 			GlobalAppSettings globalAppSettings)
 		{
 			this.timelineEntityFactory = timelineEntityFactory;
 			this.globalAppSettings = globalAppSettings;
-			this.iPE = iIpe;
+			this.ipe = ipe;
 			this.credentials = credentials;
-			this.office365CalendarService = office365CalenderService;
+			this.office365CalendarService = office365CalendarService;
 		}
 
 		public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)

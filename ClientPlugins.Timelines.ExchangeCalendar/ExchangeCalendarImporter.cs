@@ -17,7 +17,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     /// </summary>
     public static class ExchangeCalendarImporter
     {
-        public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
+        public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
         {
 
             if (timeline.Properties.TryGetValue("IsLegacy", out var isLegacy) && timeline.Properties.TryGetValue("Password", out var secretPassword))
@@ -27,8 +27,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             }
             if (timeline.AccessToken is not null)
             {
-                var items = office365CalenderService.GetCalendarItems(from.AddDays(-1), to.AddDays(1), timeline).Result;
-                var timeZoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+                var items = office365CalendarService.GetCalendarItems(from.AddDays(-1), to.AddDays(1), timeline).Result;
+                var timeZoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
                 return ConvertCalendarItemsToActivities(getNewActivity, getNewGroup, items, from, to, dayStartShift, timeZoneSetting);
             }
             throw new Exception("Timeline is configured incorrectly.");
@@ -46,11 +46,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.DisplayName = "Exchange Calendar";
             group.DisplayKey = group.DisplayName;
             group.SourceId = "Exchange Calendar";
-            var items1 = items;
-            for (var index = 0; index < items1.Length; index++)
+            foreach (var calendarItem in items)
             {
-                var calendarItem = items1[index];
-
                 if (calendarItem.IsAllDay)
                 {
                     if (from.GetShiftedTime(dayStartShift) !=

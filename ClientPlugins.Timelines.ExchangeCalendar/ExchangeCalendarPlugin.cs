@@ -13,7 +13,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     [Plugin]
     public class ExchangeCalendarPlugin
     {
-        private const string NamespaceName = "ManicTime.Plugin.ExchangeCalendar.Name";
+        private const string DisplayNameKey = "ManicTime.Plugin.ExchangeCalendar.Name";
 
         public ExchangeCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry,
             Finkit.ManicTime.Client.ActivityTimelines.ISourceTypeRegistry sourceTypeRegistry,
@@ -21,14 +21,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<AddExchangeCalendarSourceTimelineViewModel> createAddExchangeCalendarSourceTimelineViewModel,
             ExchangeCalendarActivityFetcher exchangeCalendarActivityFetcher)
         {
-            var timelineType = new TimelineType(pluginContext.Spec, "ManicTime/ExchangeCalendar", () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name")).WithAllowMultipleInstances(true);
+            var timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation(DisplayNameKey)).WithAllowMultipleInstances(true);
             timelineTypeRegistry.RegisterTimeline(timelineType);
-            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>("ManicTime/ExchangeCalendar", () => new ExchangeCalendarTimeline(timelineType, "ManicTime.Plugin.ExchangeCalendar.Name", "ManicTime.Plugin.ExchangeCalendar.Description", x => x.TimelineType.GetDefaultDisplayName() ));
-            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>("ManicTime/ExchangeCalendar", () => new SingleGroupActivity());
-            sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime/ExchangeCalendar", createAddExchangeCalendarSourceTimelineViewModel);
-            sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime/ExchangeCalendar", () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Help.HelpTopicText")) { IsOnlineSource = true }.WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path("TimelineIcons/exchange_icon_32.ico").WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name.Description")));
-            sourceTypeRegistry.RegisterDayViewLoader("ManicTime/ExchangeCalendar", loader);
-            sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", exchangeCalendarActivityFetcher);
+            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new ExchangeCalendarTimeline(timelineType, "ManicTime.Plugin.ExchangeCalendar.Name", "ManicTime.Plugin.ExchangeCalendar.Description", x => x.TimelineType.GetDefaultDisplayName() ));
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new SingleGroupActivity());
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarLoaderPluginConstants.SourceTypeName, createAddExchangeCalendarSourceTimelineViewModel);
+            sourceTypeRegistry.RegisterSourceType(new SourceType(ExchangeCalendarLoaderPluginConstants.SourceTypeName, () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Help.HelpTopicText")) { IsOnlineSource = true }.WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path("TimelineIcons/exchange_icon_32.ico").WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name.Description")));
+            sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.SourceTypeName, loader);
+            sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.SourceTypeName, exchangeCalendarActivityFetcher);
         }
     }
 }

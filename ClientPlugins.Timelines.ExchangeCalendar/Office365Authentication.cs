@@ -48,7 +48,7 @@ public class Office365Authentication
         _globalCredentials.SetGlobalCredentials(authenticationResult, _previousTokenCache, MsalV3);
     }
 
-     public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
+    public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
     {
         try
         {

@@ -19,11 +19,11 @@ public class Office365CalendarService {
 
     private readonly DataAccessApi dataClient;
 
-    public Office365CalendarService(Office365Credentials globCredentials,
+    public Office365CalendarService(Office365Credentials globalCredentials,
       Office365Authentication authentication,
       TimelinesMessageClient timelinesMessageClient,
       DataAccessApi dataAccessApi) {
-        creds = globCredentials;
+        creds = globalCredentials;
         auth = authentication;
         msgClient = timelinesMessageClient;
         dataClient = dataAccessApi;

@@ -38,7 +38,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 		private readonly ITimelineEntityFactory _timelineEntityFactory;
 		private readonly Office365Authentication _authentication;
 		private readonly Office365Credentials _credentials;
-		private readonly Office365CalendarService _office365CalenderService;
+		private readonly Office365CalendarService _office365CalendarService;
 		private readonly IPE _ipe;
 		private readonly GlobalAppSettings _globalAppSettings;
 		private bool _hasCache = false;
@@ -135,8 +135,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			ITimelineEntityFactory timelineEntityFactory,
 			Office365Credentials credentials,
 			Office365Authentication authentication,
-			Office365CalendarService office365CalenderService,
-			IPE iIpe,
+			Office365CalendarService office365CalendarService,
+			IPE ipe,
 			GlobalAppSettings globalAppSettings)
 		{
 			_timelineFactory = timelineFactory;
@@ -144,9 +144,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			_credentials = credentials;
 			_authentication = authentication;
 
-			_office365CalenderService = office365CalenderService;
+			_office365CalendarService = office365CalendarService;
 
-			_ipe = iIpe;
+			_ipe = ipe;
 
 			_globalAppSettings = globalAppSettings;
 
@@ -194,7 +194,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 					.RefreshTokenSilentlyAsync(!_hasCache, _cancellationTokenSource.Token)
 					.ConfigureAwait(false);
 
-				var calendarItems = await _office365CalenderService
+				await _office365CalendarService
 					.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
 
 				IsAuthSuccess = true;
@@ -240,7 +240,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 		{
 			return Application.Current.Dispatcher.Invoke(() =>
 			{
-				if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var val))
+				if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
 					UpdateInterval = "60";
 				if (doTestConnection())
 					return true;
@@ -251,7 +251,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			});
 		}
 
-		private int SetColor()
+		private int GetColor()
 		{
 			var timeline = State.EditedTimeline != null
 				? (ExchangeCalendarTimeline)State.EditedTimeline

@@ -17,7 +17,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 				?? (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.SourceTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
 			timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Exchange; timeline default name"] : Title;
 			timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(UpdateInterval));
-			timeline.Color = SetColor();
+			timeline.Color = GetColor();
 			timeline.AccessToken = _credentials.AccessToken;
 			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_credentials.ValidUntilUtc);
 			timeline.SerializedTokenCache = _credentials.SerializedTokenCache?.Select(a => (int)a).ToArray();
