@@ -35,9 +35,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     calendarTimeline.UseCategories,
                     () => _timelineEntityFactory.Create<Group>(calendarTimeline),
                     () => _timelineEntityFactory.Create<Activity>(calendarTimeline),
-                    WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan)dayStartShift),
-                    WindowsDayStartShiftHelper.AsEndDateTime(day, (TimeSpan)dayStartShift),
-                    (TimeSpan)dayStartShift);
+                    WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift),
+                    WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift),
+                    dayStartShift);
 
                 foreach (var activity in activities.OrderByDescending(a => a.EndTime))
                     yield return activity;

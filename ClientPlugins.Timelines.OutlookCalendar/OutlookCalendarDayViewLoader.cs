@@ -36,18 +36,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         try
                         {
-                            var t = (OutlookCalendarTimeline)timeline;
+                            var calendarTimeline = (OutlookCalendarTimeline)timeline;
                             onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>()
                             {
                                 [timeline] = new DayViewLoadResult(
                                     OutlookCalendarImporter.GetEvents(
-                                        t.OutlookCalendars,
-                                        t.UseCategories,
-                                        () => _timelineEntityFactory.Create<Group>(t),
-                                        () => _timelineEntityFactory.Create<Activity>(t),
+                                        calendarTimeline.OutlookCalendars,
+                                        calendarTimeline.UseCategories,
+                                        () => _timelineEntityFactory.Create<Group>(calendarTimeline),
+                                        () => _timelineEntityFactory.Create<Activity>(calendarTimeline),
                                         fromLocalTime,
                                         toLocalTime,
-                                        (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift()),
+                                        _globalAppSettings.GetSnapshot().GetDayStartShift()),
                                     new Folder[0],
                                     null)
                             }, null);

@@ -56,8 +56,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     var categoryComs = (System.Collections.IEnumerable)InvokeMember(ns, "Categories", System.Reflection.BindingFlags.GetProperty);
                     foreach (var categoryCom in categoryComs)
                     {
-                        Group group;
-                        group = getNewGroup();
+                        var group = getNewGroup();
                         group.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(categoryCom, "Color", System.Reflection.BindingFlags.GetProperty));
                         group.DisplayName = InvokeMember(categoryCom, "Name", System.Reflection.BindingFlags.GetProperty).ToString();
                         group.SourceId = group.DisplayName;
@@ -143,10 +142,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             (!string.IsNullOrEmpty(categories) ? "Categories = " + categories : "");
                         activity.TooltipDescription = tooltip;
 
-                        var description = tooltip;
-
-                        activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, description);
-                        activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, description);
+                        activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, tooltip);
+                        activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, tooltip);
 
                         if (isAllDayEvent)
                         {
@@ -250,9 +247,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             }
         }
 
-        private static object InvokeMember(object outlookCom, string name, System.Reflection.BindingFlags flags, params object[] args)
+        private static object InvokeMember(object comObject, string name, System.Reflection.BindingFlags flags, params object[] args)
         {
-            return outlookCom.GetType().InvokeMember(name, flags, null, outlookCom, args);
+            return comObject.GetType().InvokeMember(name, flags, null, comObject, args);
         }
     }
 }

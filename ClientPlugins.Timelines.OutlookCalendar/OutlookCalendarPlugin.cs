@@ -11,7 +11,7 @@ public class OutlookCalendarPlugin
 
 	public const string TimelineTypeName = "ManicTime/OutlookCalendar";
 
-	private const string displayName = "ManicTime.Plugin.OutlookCalendar.Name";
+	private const string DisplayNameKey = "ManicTime.Plugin.OutlookCalendar.Name";
 
 	public void Install(IPluginInstaller pluginInstaller)
 	{
@@ -26,7 +26,7 @@ public class OutlookCalendarPlugin
 		itemTypes.InstallEntityType(() => new SingleGroupActivity());
 
 		var translator = pluginInstaller.GetTranslator();
-		pluginInstaller.InstallWebPluginDescription(translator.GetTranslation(displayName),
+		pluginInstaller.InstallWebPluginDescription(translator.GetTranslation(DisplayNameKey),
 			translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Description"),
 			translator.GetTranslation("ManicTime.Plugin.OutlookCalendar.Company"));
 	}

@@ -27,13 +27,13 @@ public class OutlookCalendarTimeline : Finkit.ManicTime.Plugins.Timelines.Timeli
 	{
 		get
 		{
-			bool? flag = this.GetPropertyValueOrDefault<bool?>("UseCategories");
-			if (flag == null)
+			bool? useCategories = this.GetPropertyValueOrDefault<bool?>("UseCategories");
+			if (useCategories == null)
 			{
 				this.UseCategories = true;
 				return true;
 			}
-			return flag.GetValueOrDefault();
+			return useCategories.GetValueOrDefault();
 		}
 		set
 		{
