@@ -105,12 +105,12 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
     _documentNameMappings[majorVersion] = FetchDocuments(file)
       .Select(document => new
       {
-        First = Path.GetFileNameWithoutExtension(document.FileName),
-        Second = document,
+        Name = Path.GetFileNameWithoutExtension(document.FileName),
+        Document = document,
       })
-      .GroupBy(pair => pair.First)
-      .Select(group => group.OrderByDescending(s => s.Second.LastWriteTimeUtc).First())
-      .ToDictionary(pair => pair.First, pair => pair.Second);
+      .GroupBy(pair => pair.Name)
+      .Select(group => group.OrderByDescending(s => s.Document.LastWriteTimeUtc).First())
+      .ToDictionary(pair => pair.Name, pair => pair.Document);
     _lastWriteTimeUtcs[majorVersion] = file.LastWriteTimeUtc;
   }
 
@@ -118,8 +118,8 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
   {
     try
     {
-      using var steam = docFile.OpenRead();
-      using var reader = new BinaryReader(steam, System.Text.Encoding.UTF8);
+      using var stream = docFile.OpenRead();
+      using var reader = new BinaryReader(stream, System.Text.Encoding.UTF8);
 
       return DocumentReader.ReadEntries(reader);
     }
@@ -147,7 +147,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 
   private static string? MatchRegex(string pattern, string content)
   {
-    System.Text.RegularExpressions.Match match;
+    Match match;
     try
     {
       match = Regex.Match(content, pattern); // Parse content with regex
