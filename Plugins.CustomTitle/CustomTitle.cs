@@ -12,9 +12,8 @@ using System.IO;
 
 namespace Plugins.CustomTitle
 {
-    [PluginAttribute]
+    [Plugin]
     public class CustomTitlePlugin : IDisposable
-
     {
         private readonly CustomTitleRetreiver _customTitleRetreiver;
         private readonly JumpListRecentFileRetriever _jumpListRecentFileRetriever;
@@ -27,7 +26,7 @@ namespace Plugins.CustomTitle
             _customTitleRetreiver = customTitleRetreiver;
 
             var filePath = _customTitleRetreiver.GetLocalRulesFilePath();
-            SetOldRuleFiles(filePath);
+            CreateDefaultRuleFile(filePath);
             var snapshot = appSettings.GetSnapshot();
             UpdateIsEnabled(snapshot);
             SetOldRuleFiles(Path.Combine(snapshot.DataDir(), @"CustomTitle.txt"), _customTitleRetreiver.GetLocalRulesFilePath());
@@ -50,7 +49,7 @@ namespace Plugins.CustomTitle
                     File.Delete(oldFilePath);
                 else if (!File.Exists(path))
                 {
-                    CreateDefaultConfig(path);
+                    CreateParentDirectory(path);
                     File.Move(oldFilePath, path);
                 }
                 else if (File.ReadAllText(path) == Resource.Rules)
@@ -65,14 +64,14 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private void SetOldRuleFiles(string path)
+        private void CreateDefaultRuleFile(string path)
         {
 
             try
             {
                 if (!File.Exists(path))
                 {
-                    CreateDefaultConfig(path);
+                    CreateParentDirectory(path);
                     File.WriteAllText(path, Resource.Rules);
                     ApplicationLog.WriteInfo("Updated rule file {o_FilePath} path", path);
                     return;
@@ -85,7 +84,7 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private static void CreateDefaultConfig(string filepath)
+        private static void CreateParentDirectory(string filepath)
         {
             string directory = Path.GetDirectoryName(filepath);
             if (directory != null)
@@ -117,9 +116,7 @@ namespace Plugins.CustomTitle
         public void ConfigureServices(IServiceCollection services)
         {
             var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
-            CustomTitleRetreiver customTitleRetreiver = default;
-
-            customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetriever);
+            var customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetriever);
 
             services.AddSingleton(customTitleRetreiver);
             services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);
