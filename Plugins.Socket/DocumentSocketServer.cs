@@ -28,13 +28,13 @@ public partial class DocumentSocketServer
 
 	public DocumentSocketServer()
 	{
-		TimeSpan? timeSpan = TimeSpan.FromMinutes(30);
+		TimeSpan? expiry = TimeSpan.FromMinutes(30);
 
-		DocumentCacheById = new LruCache<int?, BrowserMessage>(null, timeSpan);
+		DocumentCacheById = new LruCache<int?, BrowserMessage>(null, expiry);
 		
 		InitializeTimer();
 		
-		DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, timeSpan);
+		DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null, expiry);
 
 		CleanCache();
 		StartServer();
@@ -126,7 +126,7 @@ public partial class DocumentSocketServer
 		var message = DocumentCacheById.GetValueOrDefault(processId);
 
 		if (message == null)
-			message = DocumentCacheByProcessName.GetValueOrDefault((_mapProcessNames.GetValueOrDefault(processName.ToLower())?.ToLower() ?? processName.ToLower()));
+			message = DocumentCacheByProcessName.GetValueOrDefault(_mapProcessNames.GetValueOrDefault(processName.ToLower())?.ToLower() ?? processName.ToLower());
 		
 		return message;
 	}
