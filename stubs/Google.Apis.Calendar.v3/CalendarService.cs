@@ -153,6 +153,5 @@ namespace Google.Apis.Calendar.v3.Data
     public class ColorDefinition
     {
         [JsonProperty("background")] public string Background { get; set; }
-        [JsonProperty("foreground")] public string Foreground { get; set; }
     }
 }

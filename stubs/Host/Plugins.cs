@@ -225,18 +225,17 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
     /// </summary>
     public class PluginRegistry : ISourceTypeRegistry, ITimelineTypeRegistry, ITimelineEntityFactory
     {
-        public Dictionary<string, TimelineType> TimelineTypes { get; } = new();
         public Dictionary<string, Func<TimelineSourceArgs, Timeline>> TimelineFactories { get; } = new();
         public Dictionary<string, Func<Activity>> EntityFactories { get; } = new();
         public Dictionary<string, IDayViewLoader> DayViewLoaders { get; } = new();
         public Dictionary<string, IActivityFetcher> ActivityFetchers { get; } = new();
 
-        // Source types and wizards are for the host's views and the WPF wizard, which do not run here.
+        // Timeline types, source types and wizards are for the host's views and the WPF wizard, which do not run here.
         public void RegisterSourceType(SourceType sourceType) { }
         public void RegisterAddTimelineViewModelFactory<T>(string sourceTypeName, Func<T> create) { }
         public void RegisterDayViewLoader(string sourceTypeName, IDayViewLoader loader) => DayViewLoaders[sourceTypeName] = loader;
         public void RegisterActivityFetcher(string sourceTypeName, IActivityFetcher fetcher) => ActivityFetchers[sourceTypeName] = fetcher;
-        public void RegisterTimeline(TimelineType timelineType) => TimelineTypes[timelineType.Name] = timelineType;
+        public void RegisterTimeline(TimelineType timelineType) { }
         public void RegisterTimelineFactory<T>(string timelineTypeName, Func<T> create) where T : Timeline => TimelineFactories[timelineTypeName] = _ => create();
         public void RegisterTimelineEntityFactory<T>(string timelineTypeName, Func<T> create) where T : Activity => EntityFactories[timelineTypeName] = create;
 
